@@ -66,7 +66,9 @@ namespace PdfSharp
                 shaped.Append((char)(isolated + (join_previous ? (join_next ? 3 : 1) : (join_next ? 2 : 0))));
                 previous = c;
             }
-            return Regex.Replace(shaped.ToString(), "[\u0600-\u065F\u066A-\u06EF\u06FA-\u06FF\uFB50-\uFDFF\uFE70-\uFEFC](?:[\u0600-\u065F\u066A-\u06EF\u06FA-\u06FF\uFB50-\uFDFF\uFE70-\uFEFC ]*[\u0600-\u065F\u066A-\u06EF\u06FA-\u06FF\uFB50-\uFDFF\uFE70-\uFEFC])?",
+            // Arabic letters, forms, harakat and punctuation; digits are left to right.
+            const string rtl = "\u0600-\u065F\u066A-\u06EF\u06FA-\u06FF\uFB50-\uFDFF\uFE70-\uFEFC";
+            return Regex.Replace(shaped.ToString(), "[" + rtl + "](?:[" + rtl + " ]*[" + rtl + "])?",
                 m => string.Concat(Regex.Matches(m.Value, ".[\u064B-\u065F\u0670]*").Cast<Match>().Reverse()));
         }
     }

@@ -16,7 +16,8 @@ namespace PdfSharp
         /// </summary>
         static public string parse_hebrew(string s)
         {
-            return Regex.Replace(s, "[\u0590-\u05FF\uFB1D-\uFB4F](?:[\u0590-\u05FF\uFB1D-\uFB4F ]*[\u0590-\u05FF\uFB1D-\uFB4F])?",
+            const string rtl = "\u0590-\u05FF\uFB1D-\uFB4F";
+            return Regex.Replace(s, "[" + rtl + "](?:[" + rtl + " ]*[" + rtl + "])?",
                 m => string.Concat(Regex.Matches(m.Value, ".[\u0591-\u05BD\u05BF\u05C1\u05C2\u05C4\u05C5\u05C7\uFB1E]*").Cast<Match>().Reverse()));
         }
     }

@@ -30,7 +30,7 @@ namespace PdfSharp
         /// Lazy iterator: the seek happens only on first enumeration, so callers take ToList before
         /// moving br elsewhere. Unknown formats yield nothing.
         /// </summary>
-        public static IEnumerable<ushort> parse_coverage_table(BinaryReader2 br, ushort offset)
+        public static IEnumerable<ushort> parse_coverage_table(BinaryReader2 br, int offset)
         {
             br.BaseStream.Seek(offset, SeekOrigin.Begin);
             ushort coverageformat = br.ReadUInt16();
@@ -86,7 +86,7 @@ namespace PdfSharp
             {
                 foreach (ligature_subtable sb in lt.ligsubtable)
                 {
-                    ushort subtable_location = (ushort)(gs.offset_lookuplist + lt.offset + sb.offset);
+                    int subtable_location = gs.offset_lookuplist + lt.offset + sb.offset;
                     br.BaseStream.Seek(subtable_location, SeekOrigin.Begin);
                     sb.subtformat = br.ReadUInt16();
                     sb.coverage_offset = br.ReadUInt16();
@@ -101,7 +101,7 @@ namespace PdfSharp
                             newitem.offset = x;
                             sb.ligset_table.Add(newitem);
                         });
-                        List<ushort> glyph_coverage_table = parse_coverage_table(br, (ushort)(subtable_location + sb.coverage_offset)).ToList();
+                        List<ushort> glyph_coverage_table = parse_coverage_table(br, subtable_location + sb.coverage_offset).ToList();
                         ushort glyph_cnt = 0;
                         // Ligature sets pair with coverage glyphs by position; more sets than
                         // covered glyphs throws.
@@ -151,7 +151,7 @@ namespace PdfSharp
             {
                 foreach (single_subtable sb in lt.single_subtable)
                 {
-                    ushort subtable_location = (ushort)(gs.offset_lookuplist + lt.offset + sb.offset);
+                    int subtable_location = gs.offset_lookuplist + lt.offset + sb.offset;
                     br.BaseStream.Seek(subtable_location, SeekOrigin.Begin);
                     sb.subtformat = br.ReadUInt16();
                     sb.coverage_offset = br.ReadUInt16();
@@ -169,7 +169,7 @@ namespace PdfSharp
                             sb.new_glyph_id.Add(x);
                         });
                     }
-                    sb.glyph_id = parse_coverage_table(br, (ushort)(subtable_location + sb.coverage_offset)).ToList();
+                    sb.glyph_id = parse_coverage_table(br, subtable_location + sb.coverage_offset).ToList();
                     // Every covered glyph needs a substitute at the same index.
                     if (sb.subtformat != 1 && sb.new_glyph_id.Count < sb.glyph_id.Count)
                     {

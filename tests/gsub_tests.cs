@@ -43,6 +43,13 @@ namespace PdfSharp
             return new ushort[] { 1, 0, 1, 8, 1, 6, delta, 2, 1, first, last, 0 };
         }
 
+        // The same lookup with its subtable moved 0xFFF0 bytes from the lookup's start, so the
+        // subtable lies past 64 KB from the table's start.
+        static ushort[] far(ushort[] lookup)
+        {
+            return lookup.Take(3).Append((ushort)0xFFF0).Concat(new ushort[0x7FF4]).Concat(lookup.Skip(4)).ToArray();
+        }
+
         // Script "latn", whose default language system has the one feature "liga" with the given
         // lookups in order. Each lookup's offsets count from its own start.
         static byte[] gsub_table(params ushort[][] lookups)
@@ -100,6 +107,7 @@ namespace PdfSharp
         {
             gsub gs = parse(gsub_table(single('a', 'c', 0xFFFF)));
             Assert.Equal(new[] { "96|a|a", "97|b|b", "98|c|c", "100|d|d" }, runs(gs, "abcd"));
+            Assert.Equal(new[] { "96|a|a", "100|d|d" }, runs(parse(gsub_table(far(single('a', 'c', 0xFFFF)))), "ad"));
         }
 
         [Fact]
@@ -107,6 +115,7 @@ namespace PdfSharp
         {
             gsub gs = parse(gsub_table(ligature(500, 'i', 501), ligature('f', 'f', 500)));
             Assert.Equal(new[] { "501|ffi|ffi", "500|ff|ff" }, runs(gs, "ffiff"));
+            Assert.Equal(new[] { "500|fi|fi" }, runs(parse(gsub_table(far(ligature('f', 'i', 500)))), "fi"));
         }
 
         [Fact]

@@ -163,10 +163,10 @@ namespace PdfSharp
                             throw new Exception("Incorrect letter order parameter");
                         }
                         // text_span_map gives each run of input positions with equal letter_order
-                        // entries the next output slot in reading order. For letter_order {1,1,0} the map is {0,0,1}. Glyph 0 (the
-                        // moved vowel) then depicts char 2 but stands for chars 0-1, and glyph 1
-                        // depicts chars 0-1 but stands for char 2, so the concatenated actualtext
-                        // keeps s in order.
+                        // entries the next output slot in reading order. For letter_order {1,1,0}
+                        // the map is {0,0,1}. Glyph 0 (the moved vowel) then depicts char 2 but
+                        // stands for chars 0-1, and glyph 1 depicts chars 0-1 but stands for char 2,
+                        // so the concatenated actualtext keeps s in order.
                         ushort component = 0;
                         List<ushort> text_span_map = new List<ushort>();
                         for (ushort i = 0; i < comp_cnt; i++)

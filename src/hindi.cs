@@ -29,9 +29,8 @@ namespace PdfSharp
                     throw new Exception("HarfBuzz returned incorrect result.");
                 }
 
-                string gly = tuple[0];
                 ushort clust = ushort.Parse(tuple[1]);
-                ushort g = ushort.Parse(gly);
+                ushort g = ushort.Parse(tuple[0]);
                 gly_list.Add(g);
                 cluster_list.Add(clust);
             }

@@ -45,7 +45,7 @@ namespace PdfSharp
                 ushort glyph_of(char c)
                 {
                     uint g;
-                    return font.TryGetGlyph(c, out g) ? (ushort)g : (ushort)0;
+                    return font.TryGetGlyph(c, out g) ? (ushort)g : 0;
                 }
                 uint found;
                 if (font.TryGetGlyph(0x093F, out found)) readgsub.devanagari_vowel_i_glyph = (ushort)found;
